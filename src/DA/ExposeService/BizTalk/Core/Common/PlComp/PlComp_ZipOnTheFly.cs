@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Xml;
 using Tellelix.PipelineComponent.OntheFlyZip.streams;
 using Microsoft.BizTalk.Message.Interop;
-using Microsoft.BizTalk.Streaming;
 using Microsoft.BizTalk.Component;
 using Microsoft.BizTalk.Component.Interop;
 
@@ -23,7 +22,7 @@ namespace DA.ExposeService.BizTalk.Core.Common.PlComp
             List<string> lstFiles = new List<string>();
             using (XmlReader oXmlReader = XmlReader.Create(pInMsg.BodyPart.GetOriginalDataStream()))
             {
-                while (oXmlReader.ReadToFollowing("path", "http://namespace.uri"))
+                while (oXmlReader.IsStartElement("path", "http://namespace.uri") || oXmlReader.ReadToFollowing("path", "http://namespace.uri"))
                 {
                     string strValue = oXmlReader.ReadElementContentAsString();
                     if(!lstFiles.Contains(strValue))
@@ -32,6 +31,7 @@ namespace DA.ExposeService.BizTalk.Core.Common.PlComp
             }
 
             var oStream = pInMsg.BodyPart.GetOriginalDataStream();
+            oStream.Seek(0, SeekOrigin.Begin);
             OntheflyZipStream oZipStream = new OntheflyZipStream(oStream, "metafile.xml", lstFiles);
 
             pInMsg.BodyPart.Data = oZipStream;
