@@ -41,6 +41,7 @@ namespace Tests
                 Assert.Equal("small file", Encoding.UTF8.GetString(Extract(oFile["small.txt"])));
                 Assert.Equal(strMessage, new StreamReader(new MemoryStream(Extract(oFile["metafile.xml"]))).ReadToEnd());
             }
+            Directory.Delete(strDir, true);
         }
 
         [Fact]
