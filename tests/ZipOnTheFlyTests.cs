@@ -27,19 +27,31 @@ namespace Tests
             string strMessage = "<files xmlns=\"http://namespace.uri\"><path>" + strSmall + "</path><path>" + strLarge
                 + "</path><path>" + strSmall + "</path></files>";
 
-            PipelineContext oContext = new PipelineContext();
-            IBaseMessage oResult = new PlComp_ZipOnTheFly().Execute(oContext, new BaseMessage(new MemoryStream(Encoding.UTF8.GetBytes(strMessage))));
-            MemoryStream oZip = new MemoryStream();
-            oResult.BodyPart.Data.CopyTo(oZip);
-            oZip.Position = 0;
-
-            Assert.Equal(new object[] { oResult.BodyPart.Data }, oContext.ResourceTracker.Resources);
-            using (ZipFile oFile = ZipFile.Read(oZip))
+            byte[] arrMessage = Encoding.UTF8.GetBytes(strMessage);
+            MemoryStream oGzipped = new MemoryStream();
+            using (Stream oGzip = new System.IO.Compression.GZipStream(oGzipped, System.IO.Compression.CompressionMode.Compress, true))
             {
-                Assert.Equal(new[] { "large.bin", "metafile.xml", "small.txt" }, oFile.EntryFileNames.OrderBy(s => s));
-                Assert.Equal(arrLarge, Extract(oFile["large.bin"]));
-                Assert.Equal("small file", Encoding.UTF8.GetString(Extract(oFile["small.txt"])));
-                Assert.Equal(strMessage, new StreamReader(new MemoryStream(Extract(oFile["metafile.xml"]))).ReadToEnd());
+                oGzip.Write(arrMessage, 0, arrMessage.Length);
+            }
+            oGzipped.Position = 0;
+
+            // a seekable body, and a forward-only one
+            foreach (Stream oBody in new Stream[] { new MemoryStream(arrMessage), new System.IO.Compression.GZipStream(oGzipped, System.IO.Compression.CompressionMode.Decompress) })
+            {
+                PipelineContext oContext = new PipelineContext();
+                IBaseMessage oResult = new PlComp_ZipOnTheFly().Execute(oContext, new BaseMessage(oBody));
+                MemoryStream oZip = new MemoryStream();
+                oResult.BodyPart.Data.CopyTo(oZip);
+                oZip.Position = 0;
+
+                Assert.Equal(new object[] { oResult.BodyPart.Data }, oContext.ResourceTracker.Resources);
+                using (ZipFile oFile = ZipFile.Read(oZip))
+                {
+                    Assert.Equal(new[] { "large.bin", "metafile.xml", "small.txt" }, oFile.EntryFileNames.OrderBy(s => s));
+                    Assert.Equal(arrLarge, Extract(oFile["large.bin"]));
+                    Assert.Equal("small file", Encoding.UTF8.GetString(Extract(oFile["small.txt"])));
+                    Assert.Equal(strMessage, new StreamReader(new MemoryStream(Extract(oFile["metafile.xml"]))).ReadToEnd());
+                }
             }
             Directory.Delete(strDir, true);
         }

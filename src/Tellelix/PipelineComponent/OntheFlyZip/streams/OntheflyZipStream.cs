@@ -46,7 +46,7 @@ namespace Tellelix.PipelineComponent.OntheFlyZip.streams
         private void OnSaveEvent(object sender, SaveProgressEventArgs e)
         {
             _oSaveStatus = e.EventType;
-            if (_oSaveStatus == ZipProgressEventType.Saving_Completed)
+            if (_oSaveStatus == ZipProgressEventType.Saving_Completed && _oChunkByChunkStream.IsWriting)
             {
                 _oChunkByChunkStream.StopWriting(bPositionToBegin: true);
             }

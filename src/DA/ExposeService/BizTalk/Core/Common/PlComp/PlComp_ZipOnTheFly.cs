@@ -20,7 +20,15 @@ namespace DA.ExposeService.BizTalk.Core.Common.PlComp
         public IBaseMessage Execute(IPipelineContext pContext, IBaseMessage pInMsg)
         {
             List<string> lstFiles = new List<string>();
-            using (XmlReader oXmlReader = XmlReader.Create(pInMsg.BodyPart.GetOriginalDataStream()))
+            var oStream = pInMsg.BodyPart.GetOriginalDataStream();
+            if (!oStream.CanSeek)
+            {
+                MemoryStream oSeekableStream = new MemoryStream();
+                oStream.CopyTo(oSeekableStream);
+                oSeekableStream.Position = 0;
+                oStream = oSeekableStream;
+            }
+            using (XmlReader oXmlReader = XmlReader.Create(oStream))
             {
                 while (oXmlReader.IsStartElement("path", "http://namespace.uri") || oXmlReader.ReadToFollowing("path", "http://namespace.uri"))
                 {
@@ -30,7 +38,6 @@ namespace DA.ExposeService.BizTalk.Core.Common.PlComp
                 }
             }
 
-            var oStream = pInMsg.BodyPart.GetOriginalDataStream();
             oStream.Seek(0, SeekOrigin.Begin);
             OntheflyZipStream oZipStream = new OntheflyZipStream(oStream, "metafile.xml", lstFiles);
 
@@ -53,7 +60,7 @@ namespace DA.ExposeService.BizTalk.Core.Common.PlComp
 
         public void GetClassID(out Guid classid)
         {
-            classid = new System.Guid("C2CE56A9-F3DC-4c47-97D8-0C70CD1BF28E");
+            classid = new System.Guid("0E0B56B8-C839-4dae-813A-2ECA5BF5F856");
         }
 
         public void InitNew()
