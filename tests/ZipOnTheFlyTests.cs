@@ -63,8 +63,14 @@ namespace Tests
             oWriter.Write(new byte[4], 0, 4);
             Assert.Throws<TimeoutException>(() => oWriter.Write(new byte[1], 0, 1));
 
+            // a reader that comes before the chunk is full gives up, and leaves the chunk to be filled
             ChunkByChunkStream oReader = new ChunkByChunkStream() { Buffer = 4 };
+            oReader.Write(new byte[] { 1, 2 }, 0, 2);
             Assert.Throws<TimeoutException>(() => oReader.Read(new byte[4], 0, 4));
+            oReader.Write(new byte[] { 3, 4 }, 0, 2);
+            byte[] arrRead = new byte[4];
+            Assert.Equal(4, oReader.Read(arrRead, 0, 4));
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, arrRead);
         }
 
         private static byte[] Extract(ZipEntry oEntry)

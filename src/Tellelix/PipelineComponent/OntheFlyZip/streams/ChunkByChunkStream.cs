@@ -116,7 +116,7 @@ namespace Tellelix.PipelineComponent.OntheFlyZip.streams
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            if (IsReadComplete)
+            if (!IsWriting && IsReadComplete)
                 ContinueWriting(bResetStreamFirst: true);
 
             DateTime oEnd = DateTime.Now.AddMilliseconds(this.WriteTimeout);
