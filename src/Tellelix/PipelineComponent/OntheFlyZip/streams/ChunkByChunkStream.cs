@@ -94,7 +94,7 @@ namespace Tellelix.PipelineComponent.OntheFlyZip.streams
         {
             get
             {
-                return (_intReadTimeout * Buffer / (1000)) > Int32.MaxValue ? Int32.MaxValue : Convert.ToInt32(_intReadTimeout * Buffer / (1000));
+                return (_intReadTimeout * Buffer / 1000) > Int32.MaxValue ? Int32.MaxValue : Convert.ToInt32(_intReadTimeout * Buffer / 1000);
             }
             set
             {
@@ -106,7 +106,7 @@ namespace Tellelix.PipelineComponent.OntheFlyZip.streams
         {
             get
             {
-                return (_intWriteTimeout * Buffer / (1000)) > Int32.MaxValue ? Int32.MaxValue : Convert.ToInt32(_intWriteTimeout * Buffer / (1000));
+                return (_intWriteTimeout * Buffer / 1000) > Int32.MaxValue ? Int32.MaxValue : Convert.ToInt32(_intWriteTimeout * Buffer / 1000);
             }
             set
             {
