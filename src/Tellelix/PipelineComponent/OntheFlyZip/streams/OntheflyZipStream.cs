@@ -16,17 +16,17 @@ namespace Tellelix.PipelineComponent.OntheFlyZip.streams
 
         public OntheflyZipStream(Stream oMetafileStream, string strStreamsFilename, List<string> lstFiles)
         {            
-            ZipFile file = new ZipFile();
-            file.AddFiles(lstFiles, "");
+            ZipFile oZipFile = new ZipFile();
+            oZipFile.AddFiles(lstFiles, "");
 
             using (System.IO.StreamReader oReader = new System.IO.StreamReader(oMetafileStream))
             {
-                file.AddEntry(strStreamsFilename, oReader.ReadToEnd(), Encoding.UTF8);
+                oZipFile.AddEntry(strStreamsFilename, oReader.ReadToEnd(), Encoding.UTF8);
             }
 
-            file.SaveProgress += new EventHandler<SaveProgressEventArgs>(OnSaveEvent);
+            oZipFile.SaveProgress += new EventHandler<SaveProgressEventArgs>(OnSaveEvent);
 
-            this._oDelegateZipFileSave = file.Save;
+            this._oDelegateZipFileSave = oZipFile.Save;
         }
 
         public override int Read(byte[] buffer, int offset, int count)
